@@ -1,0 +1,71 @@
+using System;
+using System.Security.Cryptography;
+using Agilent.B1500.Library.ServiceInterface;
+
+namespace Agilent.B1500.Library {
+
+	[Serializable]
+	[AttributeUsage (AttributeTargets.Class, Inherited = true, AllowMultiple = false)]
+	public sealed partial class FunctionModuleAttribute : Attribute {
+		private Type codeModuleCategory;
+		private Type dataModuleCategory;
+		private Type defaultDataProfileCategory;
+		private bool modificationControl = true;
+
+		public FunctionModuleAttribute (Type codeModuleCategory, Type dataModuleCategory, Type defaultDataProfileCategory) {
+			this.codeModuleCategory = codeModuleCategory;
+			this.dataModuleCategory = dataModuleCategory;
+			this.defaultDataProfileCategory = defaultDataProfileCategory;
+			this.modificationControl = true;
+		}
+
+		public ModuleCategory CodeModuleCategory {
+			get { return getCodeModuleCategory (); }
+		}
+
+		public ModuleCategory DataModuleCategory {
+			get { return getDataModuleCategory (); }
+		}
+
+		public ProfileCategory DefaultDataProfileCategory {
+			get { return getDefaultDataProfileCategory (); }
+		}
+
+		/// <summary>
+		/// Null unless the type strictly derives from ProfileCategory; ProfileCategory itself is
+		/// rejected. A new instance is created on every call.
+		/// </summary>
+		private ProfileCategory getDefaultDataProfileCategory () {
+			ProfileCategory defaultDataProfileCategory = null;
+			if (this.defaultDataProfileCategory != null && this.defaultDataProfileCategory.IsSubclassOf (typeof (ProfileCategory))) {
+				defaultDataProfileCategory = (ProfileCategory) Activator.CreateInstance (this.defaultDataProfileCategory);
+			}
+			return defaultDataProfileCategory;
+		}
+
+		public bool ModificationControl {
+			get { return this.modificationControl; }
+			set { this.modificationControl = value; }
+		}
+
+		public bool IsValid {
+			get { return isValidAttribute (); }
+		}
+
+		/// <summary>
+		/// Valid only when all three categories resolve to non-null instances.
+		/// </summary>
+		private bool isValidAttribute () {
+			bool valid = false;
+
+			ModuleCategory category1 = this.getCodeModuleCategory ();
+			ModuleCategory category2 = this.getDataModuleCategory ();
+			ProfileCategory category3 = this.getDefaultDataProfileCategory ();
+			if (category1 != null && category2 != null && category3 != null) {
+				valid = true;
+			}
+
+			return valid;
+		}
+	}
+}
