@@ -32,6 +32,26 @@ namespace Agilent.B1500.Library {
 		}
 
 		/// <summary>
+		/// Null unless the type strictly derives from ModuleCategory. A new instance is created on
+		/// every call.
+		/// </summary>
+		private ModuleCategory getCodeModuleCategory () {
+			return createModuleCategory (this.codeModuleCategory);
+		}
+
+		private ModuleCategory getDataModuleCategory () {
+			return createModuleCategory (this.dataModuleCategory);
+		}
+
+		private static ModuleCategory createModuleCategory (Type categoryType) {
+			ModuleCategory category = null;
+			if (categoryType != null && categoryType.IsSubclassOf (typeof (ModuleCategory))) {
+				category = (ModuleCategory) Activator.CreateInstance (categoryType);
+			}
+			return category;
+		}
+
+		/// <summary>
 		/// Null unless the type strictly derives from ProfileCategory; ProfileCategory itself is
 		/// rejected. A new instance is created on every call.
 		/// </summary>

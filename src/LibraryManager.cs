@@ -354,7 +354,7 @@ namespace Agilent.B1500.Library
 						//モジュール属性規則を満たすかの検証
 						if ((attr != null) && attr.IsValid)
 						{
-							DataModuleCategory c = attr.DataModuleCategory;
+							ModuleCategory c = attr.DataModuleCategory;
 							ModuleInfo info = new ModuleInfo(Guid.Empty, classType.GUID, ModuleProperties.None);
 							Profile prof = getProfile(attr.DefaultDataProfileCategory);
 							identity = new ModuleIdentity(info, prof);

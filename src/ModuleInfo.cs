@@ -9,6 +9,8 @@ namespace Agilent.B1500.Library
         private Guid moduleId;
         private Guid relationId;
         private ModuleProperties properties;
+        private int moduleType;
+        private int categoryType;
         private readonly string filePath;
         private string md5hash;
         #endregion
@@ -32,6 +34,13 @@ namespace Agilent.B1500.Library
             this.filePath = filePath;
             this.md5hash = md5hash;
         }
+
+        public ModuleInfo(Guid moduleId, Guid relationId, ModuleProperties properties, int moduleType, int categoryType, string filePath)
+            : this(moduleId, relationId, properties, filePath, null)
+        {
+            this.moduleType = moduleType;
+            this.categoryType = categoryType;
+        }
         #endregion
 
         #region Public properties
@@ -51,6 +60,18 @@ namespace Agilent.B1500.Library
         {
             get { return properties; }
             set { properties = value; }
+        }
+
+        public int ModuleType
+        {
+            get { return moduleType; }
+            set { moduleType = value; }
+        }
+
+        public int CategoryType
+        {
+            get { return categoryType; }
+            set { categoryType = value; }
         }
 
         public string FilePath

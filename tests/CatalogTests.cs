@@ -1,0 +1,30 @@
+using System;
+using System.IO;
+using Agilent.B1500.Library;
+using Agilent.B1500.Library.ServiceInterface;
+using Xunit;
+
+namespace FunctionLibrary.Tests {
+	[Collection ("library")]
+	public class CatalogTests {
+		private static readonly string bin = AppContext.BaseDirectory;
+
+		[Fact]
+		public void ScanListsTheModuleTypesOfTheProgramsDlls () {
+			FunctionModuleList list = new FunctionModuleList ();
+			list.Update (bin);
+			StringWriter writer = new StringWriter ();
+			list.Write (writer);
+			FunctionModuleList read = new FunctionModuleList ();
+			read.Read (new StringReader (writer.ToString ()));
+			Assert.Equal ("FunctionLibrary.Tests.dll", read.GetAssemblyFileName (typeof (BinaryModule).GUID));
+			read.VerifyInclusionOf (list);
+
+			FunctionModuleList other = new FunctionModuleList ();
+			Guid unknown = Guid.NewGuid ();
+			other.Read (new StringReader (unknown + ":Other:other.dll"));
+			IncompatibleFunctionModuleException e = Assert.Throws<IncompatibleFunctionModuleException> (() => list.VerifyInclusionOf (other));
+			Assert.Contains (unknown.ToString (), e.Message);
+		}
+	}
+}
