@@ -15,7 +15,7 @@ namespace Agilent.B1500.Library {
 	/// state properties are XmlIgnore so XML images also leave them out.
 	/// </summary>
 	[Serializable]
-	public class FunctionModule : MarshalByRefObject, IFunctionModule, IModuleLoadable, IDisposable {
+	public class FunctionModule : IFunctionModule, IModuleLoadable, IDisposable {
 
 		#region consts and statics
 		[NonSerializedAttribute]

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using Agilent.B1500.Library.ServiceInterface;
 
 namespace Agilent.B1500.Library
@@ -119,8 +120,8 @@ namespace Agilent.B1500.Library
 
         private static string CreateFilePath(Guid moduleId, Guid relationId, ModuleProperties properties)
         {
-            return string.Format(@"{0:B}\{1:B}.{2}", relationId, moduleId,
-                ((properties & ModuleProperties.Binary) != 0) ? "bin" : "xml");
+            return string.Format("{0:B}{3}{1:B}.{2}", relationId, moduleId,
+                ((properties & ModuleProperties.Binary) != 0) ? "bin" : "xml", Path.DirectorySeparatorChar);
         }
         #endregion
     }

@@ -415,9 +415,9 @@ namespace Agilent.B1500.Library
 		/// <returns>指定した種類とプロファイルIDによって割り当てられた相対パス</returns>
 		private static string createProfilePath(int profileType, Guid profileId)
 		{
-			// Uses a backslash and the braces GUID form, for example "$0000001a\{...}", which
-			// GetProfileId and GetProfileIds parse back.
-			return string.Format("{0}\\{1:B}", createTypePath(profileType), profileId);
+			// Joins the type folder and the braces GUID form with the platform's separator, for
+			// example "$0000001a/{...}", which GetProfileId and GetProfileIds parse back.
+			return Path.Combine(createTypePath(profileType), profileId.ToString("B"));
 		}
 
 		/// <summary>
