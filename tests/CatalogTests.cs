@@ -11,20 +11,35 @@ namespace FunctionLibrary.Tests {
 
 		[Fact]
 		public void ScanListsTheModuleTypesOfTheProgramsDlls () {
-			FunctionModuleList list = new FunctionModuleList ();
-			list.Update (bin);
-			StringWriter writer = new StringWriter ();
-			list.Write (writer);
-			FunctionModuleList read = new FunctionModuleList ();
-			read.Read (new StringReader (writer.ToString ()));
-			Assert.Equal ("FunctionLibrary.Tests.dll", read.GetAssemblyFileName (typeof (BinaryModule).GUID));
-			read.VerifyInclusionOf (list);
+			using (TempFolder folder = new TempFolder ()) {
+				// A broken fml.lst holds no module and is written anew on start.
+				File.WriteAllText (folder["fml.lst"], "# nothing\n");
+				LibraryManager.Start (folder.Path, null, false);
+				try {
+					LibraryManager.ScanCodeModules ();
+				} finally {
+					LibraryManager.Terminate ();
+				}
+				string catalog = File.ReadAllText (folder["fml.lst"]);
+				Assert.Contains (typeof (PlainModule).GUID + ":PlainModule", catalog);
+				Assert.Contains ("FunctionLibrary.Tests.dll", catalog);
+				Assert.DoesNotContain (typeof (InvalidModule).GUID.ToString (), catalog);
 
-			FunctionModuleList other = new FunctionModuleList ();
-			Guid unknown = Guid.NewGuid ();
-			other.Read (new StringReader (unknown + ":Other:other.dll"));
-			IncompatibleFunctionModuleException e = Assert.Throws<IncompatibleFunctionModuleException> (() => list.VerifyInclusionOf (other));
-			Assert.Contains (unknown.ToString (), e.Message);
+				FunctionModuleList list = new FunctionModuleList ();
+				list.Update (bin);
+				StringWriter writer = new StringWriter ();
+				list.Write (writer);
+				FunctionModuleList read = new FunctionModuleList ();
+				read.Read (new StringReader (writer.ToString ()));
+				Assert.Equal ("FunctionLibrary.Tests.dll", read.GetAssemblyFileName (typeof (BinaryModule).GUID));
+				read.VerifyInclusionOf (list);
+
+				FunctionModuleList other = new FunctionModuleList ();
+				Guid unknown = Guid.NewGuid ();
+				other.Read (new StringReader (unknown + ":Other:other.dll"));
+				IncompatibleFunctionModuleException e = Assert.Throws<IncompatibleFunctionModuleException> (() => list.VerifyInclusionOf (other));
+				Assert.Contains (unknown.ToString (), e.Message);
+			}
 		}
 	}
 }

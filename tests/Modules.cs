@@ -56,6 +56,7 @@ namespace FunctionLibrary.Tests {
 	[FunctionModule (typeof (TestCode), typeof (TestData), typeof (MachineProfile))]
 	public class MachineModule : FunctionModule {
 		public string Text;
+		public ModuleBinding Child;
 	}
 
 	/// <summary>
