@@ -10,8 +10,8 @@ namespace Agilent.B1500.Library
         private Guid moduleId;
         private Guid relationId;
         private ModuleProperties properties;
-        private int moduleType;
-        private int categoryType;
+        private readonly int moduleType;
+        private readonly int categoryType;
         private readonly string filePath;
         private string md5hash;
         #endregion
@@ -66,13 +66,11 @@ namespace Agilent.B1500.Library
         public int ModuleType
         {
             get { return moduleType; }
-            set { moduleType = value; }
         }
 
         public int CategoryType
         {
             get { return categoryType; }
-            set { categoryType = value; }
         }
 
         public string FilePath
