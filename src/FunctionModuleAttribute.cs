@@ -31,36 +31,28 @@ namespace Agilent.B1500.Library {
 			get { return getDefaultDataProfileCategory (); }
 		}
 
-		/// <summary>
-		/// Null unless the type strictly derives from ModuleCategory. A new instance is created on
-		/// every call.
-		/// </summary>
 		private ModuleCategory getCodeModuleCategory () {
-			return createModuleCategory (this.codeModuleCategory);
+			return createCategory<ModuleCategory> (this.codeModuleCategory);
 		}
 
 		private ModuleCategory getDataModuleCategory () {
-			return createModuleCategory (this.dataModuleCategory);
+			return createCategory<ModuleCategory> (this.dataModuleCategory);
 		}
 
-		private static ModuleCategory createModuleCategory (Type categoryType) {
-			ModuleCategory category = null;
-			if (categoryType != null && categoryType.IsSubclassOf (typeof (ModuleCategory))) {
-				category = (ModuleCategory) Activator.CreateInstance (categoryType);
-			}
-			return category;
+		private ProfileCategory getDefaultDataProfileCategory () {
+			return createCategory<ProfileCategory> (this.defaultDataProfileCategory);
 		}
 
 		/// <summary>
-		/// Null unless the type strictly derives from ProfileCategory; ProfileCategory itself is
-		/// rejected. A new instance is created on every call.
+		/// Null unless the type strictly derives from T; T itself is rejected. A new instance is
+		/// created on every call.
 		/// </summary>
-		private ProfileCategory getDefaultDataProfileCategory () {
-			ProfileCategory defaultDataProfileCategory = null;
-			if (this.defaultDataProfileCategory != null && this.defaultDataProfileCategory.IsSubclassOf (typeof (ProfileCategory))) {
-				defaultDataProfileCategory = (ProfileCategory) Activator.CreateInstance (this.defaultDataProfileCategory);
+		private static T createCategory<T> (Type categoryType) where T : class {
+			T category = null;
+			if (categoryType != null && categoryType.IsSubclassOf (typeof (T))) {
+				category = (T) Activator.CreateInstance (categoryType);
 			}
-			return defaultDataProfileCategory;
+			return category;
 		}
 
 		public bool ModificationControl {
