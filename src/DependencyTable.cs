@@ -137,11 +137,17 @@ namespace Agilent.B1500.Library {
 				Array.Sort(dependonIds);
 				this.add(moduleId, dependonIds);
 				// The memory tables are updated first; if writing the id table fails, the memory
-				// entry is removed, so both stores agree.
+				// entries this call added are removed, so both stores agree. The modules that
+				// already depend on this one keep their entry.
 				try {
 					this.addIdTable(moduleId, dependonIds);
 				} catch {
-					this.remove(moduleId);
+					ArrayList dependentIdc = (ArrayList) this.dependonTable[moduleId];
+					this.dependentTable.Remove(moduleId);
+					this.removeDependonIds(moduleId, new ArrayList(dependonIds));
+					if (dependentIdc != null) {
+						this.dependonTable[moduleId] = dependentIdc;
+					}
 					throw;
 				}
 			} else {

@@ -31,7 +31,7 @@ namespace Agilent.B1500.Library {
 			byte[] data = null;
 			using (FileStream fs = new FileStream (path, FileMode.Open, FileAccess.Read, FileShare.Read)) {
 				data = new byte[fs.Length];
-				fs.Read (data, 0, data.Length);
+				fs.ReadExactly (data, 0, data.Length);
 			}
 			return data;
 		}

@@ -292,7 +292,11 @@ namespace Agilent.B1500.Library {
 
 			basePath = identity.Profile.BasePath;
 			dbFilePath = Path.Combine (basePath, dbFileName);
-			// The executor is kept in dbExecutor and released by Dispose.
+			// The executor is kept in dbExecutor; one left by an earlier call is released here, and
+			// the last one by Dispose.
+			if (dbExecutor != null) {
+				dbExecutor.Dispose ();
+			}
 			dbExecutor = DbCommandExecutor.Open (dbFilePath);
 
 			Queue<Guid> queue = new Queue<Guid> (); // for Breadth First Search
@@ -395,11 +399,10 @@ namespace Agilent.B1500.Library {
 					// A key of 0 means "not saving" to Save(int), so a zero hash code is replaced
 					// with -1.
 					Save (saveKey != 0 ? saveKey : -1);
-				} catch (FunctionLibraryException) {
+					ts.Commit ();
+				} catch {
 					ts.Rollback ();
 					throw;
-				} finally {
-					ts.Commit ();
 				}
 			} finally {
 				Monitor.Exit (FunctionModule.session);
@@ -753,11 +756,10 @@ namespace Agilent.B1500.Library {
 						LibraryManager.RemoveDataModule (temp);
 					}
 					this.Dispose ();
-				} catch (FunctionLibraryException) {
+					ts.Commit ();
+				} catch {
 					ts.Rollback ();
 					throw;
-				} finally {
-					ts.Commit ();
 				}
 			} finally {
 				Monitor.Exit (FunctionModule.session);

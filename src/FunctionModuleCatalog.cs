@@ -82,7 +82,7 @@ namespace Agilent.B1500.Library {
 					using (StreamReader rdr = new StreamReader (catalogfile)) {
 						modules.Read (rdr);
 					}
-				} catch (ArgumentException) {
+				} catch (Exception e) when (e is ArgumentException || e is FormatException) {
 					File.Delete (catalogfile);
 					UpdateList (modules, catalogfile);
 				}

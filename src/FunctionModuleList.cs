@@ -65,6 +65,7 @@ namespace Agilent.B1500.Library
 				}
 				catch (FileLoadException) {}
 				catch (BadImageFormatException) {}
+				catch (System.Reflection.ReflectionTypeLoadException) {}
                 catch (InvalidModuleAssemblyException) { }
                 catch (InvalidFunctionModuleException) { }
             }

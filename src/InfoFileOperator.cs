@@ -24,7 +24,11 @@ namespace Agilent.B1500.Library
 			}
 			catch
 			{
-				File.Delete(tmppath);
+				// Once the original is deleted, the temporary file holds the only copy of the data.
+				if (File.Exists(path))
+				{
+					File.Delete(tmppath);
+				}
 				throw;
 			}
 		}

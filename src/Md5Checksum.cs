@@ -26,8 +26,10 @@ namespace Agilent.B1500.Library
 			{
 				return string.Empty;
 			}
-			System.Security.Cryptography.MD5CryptoServiceProvider md5Hasher = new System.Security.Cryptography.MD5CryptoServiceProvider();
-			return BytesToHexString(md5Hasher.ComputeHash(data));
+			using (System.Security.Cryptography.MD5CryptoServiceProvider md5Hasher = new System.Security.Cryptography.MD5CryptoServiceProvider())
+			{
+				return BytesToHexString(md5Hasher.ComputeHash(data));
+			}
 		}
 	}
 }

@@ -236,6 +236,7 @@ namespace Agilent.B1500.Library {
         /// </summary>
         private void AddModule(ModuleInfo info, Guid[] children, byte[] data) {
             AssertReadWriteAccess();
+            bool written = false;
             try {
                 if (data.Length <= ThresholdSizeForCompression) {
                     info.Properties &= ~ModuleProperties.CompressionStore;
@@ -244,6 +245,7 @@ namespace Agilent.B1500.Library {
                 }
 
                 AddModuleFile(info, data);            
+                written = true;
 
                 if (children != null) {
                     foreach (Guid id in children) {
@@ -262,10 +264,13 @@ namespace Agilent.B1500.Library {
                 info.Md5Hash = md5sum;
             }
             catch {
-                try {
-                    System.IO.File.Delete(CreateFullPath(info.RealFilePath));
+                // A file that was there before this call is not this call's to delete.
+                if (written) {
+                    try {
+                        System.IO.File.Delete(CreateFullPath(info.RealFilePath));
+                    }
+                    catch { }
                 }
-                catch { }
                 throw;
             }
         }
@@ -549,7 +554,10 @@ namespace Agilent.B1500.Library {
 
         private void unregisterProfile() {
             foreach (Profile profile in profilesPointingTo) {
-                profile.UnregisterDependentProfile(this);
+                // A store already disposed no longer asks this one about references.
+                if (!profile.disposed) {
+                    profile.UnregisterDependentProfile(this);
+                }
             }
         }
 

@@ -33,8 +33,8 @@ partial class ProfileManager
 	/// </summary>
 	public static void Start(string basePath, string alternatePath, bool commonUpdateRequest)
 	{
-		// Both stores are built before the lock is taken, so a second Start call that throws still
-		// constructs its stores and never disposes them.
+		// Both stores are built before the lock is taken, so a second Start call that throws
+		// disposes the stores it constructed.
 		ProfilesStor stor = new ProfilesStor(basePath);
 		// With no alternate path the same store serves both roles; Terminate then disposes that
 		// one object twice, once through each field.
@@ -63,6 +63,8 @@ partial class ProfileManager
 				}
 			}
 			else {
+				stor.Dispose();
+				alternateStor2.Dispose();
 				throw new InvalidOperationException();
 			}
 		}
@@ -297,7 +299,7 @@ partial class ProfileManager
     public static List<Profile> GetProfileHierarchy() {
         List<Profile> hierarchy = new List<Profile>();
         // Each property takes the lock separately, so the list is not one atomic snapshot;
-        // privateProfiles and the dependency list below are also read without the lock.
+        // privateProfiles and the dependency list below are copied under the lock.
         if (CommonUpdate) {
             hierarchy.Add(MachineProfile);
             hierarchy.Add(CommonProfile);
@@ -305,8 +307,10 @@ partial class ProfileManager
         }
         // Private profiles come first, so the list runs from the most specific profile to the most
         // general.
-        hierarchy.AddRange((Profile[])privateProfiles.ToArray(typeof(Profile)));
-        hierarchy.AddRange(profilesPrivateDependingOn);
+        lock(syncOperation) {
+            hierarchy.AddRange((Profile[])privateProfiles.ToArray(typeof(Profile)));
+            hierarchy.AddRange(profilesPrivateDependingOn);
+        }
         return hierarchy;
     }
 
@@ -352,12 +356,12 @@ partial class ProfileManager
     /// <summary> Gets a path where the common profile read in/written out, returns null if not created. </summary>
     /// <returns> returns a path if exists, null if not created </returns>
     public static string GetCommonProfilePath() {
-        Guid[] ids = getCommonProfileIds();
+        Guid[] ids = alternateStor != null ? getCommonProfileIds() : new Guid[0];
         if (ids.Length == 0) {
             return null;
         }
         // A throwaway CommonProfile instance is made only to get its ProfileType. This method
-        // reads alternateStor without verifyInstance or the lock.
+        // reads alternateStor without verifyInstance or the lock, and gives null before Start.
         return alternateStor != null ? alternateStor.GetProfilePath(new CommonProfile().ProfileType, ids[0]) : null;
     }
 

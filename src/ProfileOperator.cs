@@ -75,12 +75,14 @@ namespace Agilent.B1500.Library
         }
 
 		/// <summary>
-		/// Dispose(false) from the finalizer still disposes commander; SuppressFinalize makes an
-		/// explicit Dispose run it only once.
+		/// Dispose(false) from the finalizer still disposes commander, which a failed constructor
+		/// leaves null; SuppressFinalize makes an explicit Dispose run it only once.
 		/// </summary>
 		protected virtual void Dispose(bool disposing) {
 			if(!disposed) {
-				commander.Dispose();
+				if (commander != null) {
+					commander.Dispose();
+				}
 				disposed = true;
 				GC.SuppressFinalize(this);
 			}
@@ -183,9 +185,11 @@ namespace Agilent.B1500.Library
             string hash = module.Md5Hash == null ? Md5Checksum.HexDigest(ReadBytes(path, module)) : module.Md5Hash;
             
             Directory.CreateDirectory(Path.GetDirectoryName(destPath));
+            bool copied = false;
             try {
                 // File.Copy without overwrite fails if the destination file already exists.
                 File.Copy(sourcePath, destPath);
+                copied = true;
                 commander.ExecuteNonQuery(String.Format("INSERT INTO modules(guid,class,properties,md5sum) VALUES('{0}','{1}',{2},'{3}');",
                     module.ModuleId.ToString(),
                     module.RelationId.ToString(),
@@ -199,12 +203,14 @@ namespace Agilent.B1500.Library
                 }
             }
             catch {
-                // Only the copied file is rolled back; rows already inserted stay unless the
-                // caller wraps the call in Transact.
-                try { // An exception is ignored deliberately because following exception more informative.
-                    File.Delete(destPath);
-                }
-                catch {
+                // Only the copied file is rolled back, never a file that was there before; rows
+                // already inserted stay unless the caller wraps the call in Transact.
+                if (copied) {
+                    try { // An exception is ignored deliberately because following exception more informative.
+                        File.Delete(destPath);
+                    }
+                    catch {
+                    }
                 }
                 throw;
             }
@@ -252,9 +258,8 @@ namespace Agilent.B1500.Library
         private static byte[] ReadBytes(string path) {
             using (FileStream stream = File.Open(path, FileMode.Open)) {
                 byte[] bytes = new byte[stream.Length];
-                // A single Read call is assumed to fill the whole buffer, which holds for a plain
-                // file of the reported length.
-                stream.Read(bytes, 0, bytes.Length);
+                // Reads until the whole buffer is filled, however few bytes each read returns.
+                stream.ReadExactly(bytes, 0, bytes.Length);
                 return bytes;
             }
         }

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Reflection;
+using System.Reflection.Emit;
 using Agilent.B1500.Library;
 using Agilent.B1500.Library.ServiceInterface;
 using Xunit;
@@ -39,6 +41,19 @@ namespace FunctionLibrary.Tests {
 				other.Read (new StringReader (unknown + ":Other:other.dll"));
 				IncompatibleFunctionModuleException e = Assert.Throws<IncompatibleFunctionModuleException> (() => list.VerifyInclusionOf (other));
 				Assert.Contains (unknown.ToString (), e.Message);
+
+				// A DLL whose types cannot load is skipped: Derived's base type lives in an
+				// assembly that is never written.
+				PersistedAssemblyBuilder missing = new PersistedAssemblyBuilder (new AssemblyName ("Missing"), typeof (object).Assembly);
+				TypeBuilder baseType = missing.DefineDynamicModule ("Missing").DefineType ("Base", TypeAttributes.Public);
+				baseType.CreateType ();
+				PersistedAssemblyBuilder broken = new PersistedAssemblyBuilder (new AssemblyName ("Broken"), typeof (object).Assembly);
+				broken.DefineDynamicModule ("Broken").DefineType ("Derived", TypeAttributes.Public, baseType).CreateType ();
+				broken.Save (folder["Broken.dll"]);
+				File.Copy (Path.Combine (bin, "FunctionLibrary.Tests.dll"), folder["Tests.dll"]);
+
+				list.Update (folder.Path);
+				Assert.Equal ("Tests.dll", list.GetAssemblyFileName (typeof (PlainModule).GUID));
 			}
 		}
 	}

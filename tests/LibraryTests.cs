@@ -241,6 +241,11 @@ namespace FunctionLibrary.Tests {
 					Assert.Equal (new[] { grandchild.ModuleId }, importer.GetDependentModules (bound.ModuleId));
 				}
 				Assert.NotNull (file (profile, grandchild.ModuleId));
+
+				// A folder that is not there fails the constructor, and its finalizer then runs safely.
+				Assert.Throws<DirectoryNotFoundException> (() => new ProfileOperator (folder["missing"]));
+				GC.Collect ();
+				GC.WaitForPendingFinalizers ();
 			}
 		}
 
@@ -320,6 +325,38 @@ namespace FunctionLibrary.Tests {
 				Assert.Equal ("before", load<PlainModule> (before).Text);
 				Assert.Throws<ModuleNotFoundException> (() => FunctionModule.CreateModuleInstance (child.ModuleId));
 			});
+		}
+
+		[Fact]
+		public void AFailureInAModulesOwnCodeRollsBackTheSaveAndTheRemoval () {
+			runPrivate (profile => {
+				PlainModule child = new PlainModule { Text = "before" };
+				child.Save ();
+				Guid before = child.ModuleId;
+				child.Touch ();
+				ParentModule parent = new ParentModule { Child = new ModuleBinding (child), More = new[] { new ModuleBinding (new FailingModule { Fail = true }) } };
+				Assert.Throws<InvalidOperationException> (() => parent.Save ());
+				Assert.Equal ("before", load<PlainModule> (before).Text);
+
+				FailingModule failing = new FailingModule ();
+				failing.Save ();
+				failing.Fail = true;
+				Assert.Throws<InvalidOperationException> (() => failing.Remove ());
+				Assert.NotNull (file (profile, failing.ModuleId));
+				load<FailingModule> (failing.ModuleId);
+			});
+		}
+
+		[Fact]
+		public void ADependentProfileClosesAfterTheProfileItPointsTo () {
+			using (TempFolder folder = new TempFolder ()) {
+				Profile machine = new Profile (folder["machine"], Profile.Access.ReadWrite, null, false);
+				Profile dependent = new Profile (folder["private"], Profile.Access.ReadWrite, new[] { machine }, false);
+				machine.Dispose ();
+				dependent.Dispose ();
+				// Its lock is released, so the folder opens for writing again.
+				new Profile (folder["private"], Profile.Access.ReadWrite, null, false).Dispose ();
+			}
 		}
 	}
 }

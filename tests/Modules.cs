@@ -60,6 +60,27 @@ namespace FunctionLibrary.Tests {
 	}
 
 	/// <summary>
+	/// Once Fail is set, its own save and dispose steps throw, as a subclass's code may.
+	/// </summary>
+	[FunctionModule (typeof (TestCode), typeof (TestData), typeof (PrivateProfile))]
+	public class FailingModule : FunctionModule {
+		public bool Fail;
+
+		protected override void OnSave () {
+			if (Fail) {
+				throw new InvalidOperationException ();
+			}
+		}
+
+		protected override void Dispose (bool disposing) {
+			if (Fail) {
+				throw new InvalidOperationException ();
+			}
+			base.Dispose (disposing);
+		}
+	}
+
+	/// <summary>
 	/// Its data category is no ModuleCategory, so the attribute is not valid.
 	/// </summary>
 	[FunctionModule (typeof (TestCode), typeof (string), typeof (PrivateProfile))]
