@@ -83,26 +83,26 @@ namespace Agilent.B1500.Library {
 		/// Later entries shift up one slot, and it throws once 8188 entries are stored.
 		/// </summary>
 		public int Insert(long pageNumber, long baseNumber) {
-			int ento = -1;
+			int slot = -1;
 			int count = this.Entries + 1;
 			if (count <= this.PageTableSize) {
-				ento = this.QueryIndex(baseNumber);	// have to be insert position
-				if (ento >= 0) {
-					ento += 1;
-				} else { ento = 0; }
+				slot = this.QueryIndex(baseNumber);	// have to be insert position
+				if (slot >= 0) {
+					slot += 1;
+				} else { slot = 0; }
 
-				int offset = DataIndexPageLayout.PageTableOffset + (ento * 8);
-				int size = (this.Entries - ento) * 8;
+				int offset = DataIndexPageLayout.PageTableOffset + (slot * 8);
+				int size = (this.Entries - slot) * 8;
 
 				// Shift first so the set below does not overwrite an existing entry.
 				Buffer.Move(this.data, offset, offset + 8, size);
-				this.SetPageTable(ento, pageNumber);
+				this.SetPageTable(slot, pageNumber);
 
 				this.Entries = count;
 			} else {
 				throw new System.InvalidOperationException();
 			}
-			return ento;
+			return slot;
 		}
 
 		/// <summary>

@@ -308,13 +308,13 @@ namespace Agilent.B1500.Library {
 
 			while (queue.Count > 0) {
 				Guid search_item = queue.Dequeue ();
-				ModuleInfo modulelnfo = GetModuleInfoByModuleId (search_item);
+				ModuleInfo childInfo = GetModuleInfoByModuleId (search_item);
 				List<Guid> grandchildren = GetDependentModules (search_item);
 
 				// A child with no modules row or no file path adds nothing, but its own children
 				// are still queued.
-				if (modulelnfo != null && basePath != string.Empty && modulelnfo.RealFilePath != string.Empty) {
-					FileInfo fileinfo = new FileInfo (basePath + Path.DirectorySeparatorChar + modulelnfo.RealFilePath);
+				if (childInfo != null && basePath != string.Empty && childInfo.RealFilePath != string.Empty) {
+					FileInfo fileinfo = new FileInfo (basePath + Path.DirectorySeparatorChar + childInfo.RealFilePath);
 					acc_filesize += fileinfo.Length;
 
 					if (fileinfo.Length <= clustersize) {
@@ -340,12 +340,12 @@ namespace Agilent.B1500.Library {
 
 			for (int i = 0; i < children.Count; i++) {
 
-				ModuleInfo modulelnfo = GetModuleInfoByModuleId (children[i]);
+				ModuleInfo childInfo = GetModuleInfoByModuleId (children[i]);
 
-				if (modulelnfo != null) {
-					AccFileSize += GetChildrenFileSize (modulelnfo);
-					if (basePath != string.Empty && modulelnfo.RealFilePath != string.Empty) {
-						FileInfo file = new FileInfo (basePath + Path.DirectorySeparatorChar + modulelnfo.RealFilePath);
+				if (childInfo != null) {
+					AccFileSize += GetChildrenFileSize (childInfo);
+					if (basePath != string.Empty && childInfo.RealFilePath != string.Empty) {
+						FileInfo file = new FileInfo (basePath + Path.DirectorySeparatorChar + childInfo.RealFilePath);
 						AccFileSize += file.Length;
 					}
 				}

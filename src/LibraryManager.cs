@@ -329,9 +329,9 @@ namespace Agilent.B1500.Library
 		{
 			if (module is IModuleLoadable)
 			{
-				IModuleLoadable module2 = (IModuleLoadable)module;
+				IModuleLoadable loadable = (IModuleLoadable)module;
 				ModuleIdentity identity = new ModuleIdentity(info, prof);
-				module2.ModuleIdentity = identity;
+				loadable.ModuleIdentity = identity;
 			}
 		}
 		#endregion
@@ -354,7 +354,6 @@ namespace Agilent.B1500.Library
 						//モジュール属性規則を満たすかの検証
 						if ((attr != null) && attr.IsValid)
 						{
-							ModuleCategory c = attr.DataModuleCategory;
 							ModuleInfo info = new ModuleInfo(Guid.Empty, classType.GUID, ModuleProperties.None);
 							Profile prof = getProfile(attr.DefaultDataProfileCategory);
 							identity = new ModuleIdentity(info, prof);

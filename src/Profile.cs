@@ -99,7 +99,7 @@ namespace Agilent.B1500.Library {
             // asserts access throws NotSupportedException.
             if (profileAccess == Access.None) {
                 this.dbExecutor = null;
-                this.clobber = null;
+                this.sweeper = null;
                 this.permission = null;
                 return;
             }
@@ -113,7 +113,7 @@ namespace Agilent.B1500.Library {
                 }
                 this.dbExecutor = DbCommandExecutor.Open(this.dbFilePath);
                 this.dbPrefix = string.Empty;
-                this.clobber = new ModuleFileSweeper(this.basePath);
+                this.sweeper = new ModuleFileSweeper(this.basePath);
                 this.permission = new PermissionControl(this.basePath, pmode, paccess, pshare);
 
                 registerProfile();
@@ -150,8 +150,8 @@ namespace Agilent.B1500.Library {
                 if (disposing) {
                     unregisterProfile();
                     CloseConnection();
-                    if (this.clobber != null) {
-                        this.clobber.Close();
+                    if (this.sweeper != null) {
+                        this.sweeper.Close();
                     }
                     if (this.permission != null) {
                         this.permission.Dispose();
@@ -394,7 +394,7 @@ namespace Agilent.B1500.Library {
         }
 
         private void DiscardModuleFile(ModuleInfo info) {
-            clobber.Add(info.RealFilePath);
+            sweeper.Add(info.RealFilePath);
         }
 
         /// <summary>
@@ -493,20 +493,20 @@ namespace Agilent.B1500.Library {
         }
 
         private void TransactedEventHandler(object sender, EventArgs e) {
-            if (clobber != null) {
-                clobber.Init();
+            if (sweeper != null) {
+                sweeper.Init();
             }
         }
 
         private void CommittedEventHandler(object sender, EventArgs e) {
-            if (clobber != null) {
-                clobber.CleanUp();
+            if (sweeper != null) {
+                sweeper.CleanUp();
             }
         }
 
         private void RollbackedEventHandler(object sender, EventArgs e) {
-            if (clobber != null) {
-                clobber.Discard();
+            if (sweeper != null) {
+                sweeper.Discard();
             }
         }
 
@@ -598,7 +598,7 @@ namespace Agilent.B1500.Library {
 
         private readonly PermissionControl permission;
 
-        private readonly ModuleFileSweeper clobber;
+        private readonly ModuleFileSweeper sweeper;
 
         DbCommandExecutor dbExecutor;
 
@@ -622,15 +622,15 @@ namespace Agilent.B1500.Library {
         private static byte[] CompressImage(byte[] image) {
             using (MemoryStream readStream = new MemoryStream(image)) {
                 readStream.Position = 0;
-                using (MemoryStream writeSteam = new MemoryStream()) {
-                    using (GZipStream compressor = new GZipStream(writeSteam, CompressionMode.Compress)) {
+                using (MemoryStream writeStream = new MemoryStream()) {
+                    using (GZipStream compressor = new GZipStream(writeStream, CompressionMode.Compress)) {
                         byte[] buffer = new byte[1024];
                         int readSize;
                         while ((readSize = readStream.Read(buffer, 0, buffer.Length)) > 0) {
                             compressor.Write(buffer, 0, readSize);
                         }
                     }
-                    return writeSteam.ToArray();
+                    return writeStream.ToArray();
                 }
             }
         }

@@ -18,8 +18,6 @@ namespace Agilent.B1500.Library {
 
         public delegate bool Callback();
 
-        static Callback c;
-
         public static void Consolidate(ProfileOperator exporter, ProfileOperator importer, Callback callback) {
             if (exporter == null || importer == null) { throw new ArgumentNullException(); }
 

@@ -38,14 +38,14 @@ partial class ProfileManager
 		ProfilesStor stor = new ProfilesStor(basePath);
 		// With no alternate path the same store serves both roles; Terminate then disposes that
 		// one object twice, once through each field.
-		ProfilesStor alternateStor2 = alternatePath != null ? new ProfilesStor(alternatePath) : stor;
+		ProfilesStor alternate = alternatePath != null ? new ProfilesStor(alternatePath) : stor;
 
 		lock(syncOperation) {
 			// Only one start is allowed until Terminate clears baseStor; a second call throws
 			// InvalidOperationException.
 			if(baseStor == null) {
 				baseStor = stor;
-				alternateStor = alternateStor2;
+				alternateStor = alternate;
 				commonUpdate = commonUpdateRequest;
                 // A partial start is rolled back through Terminate, which leaves baseStor null
                 // again so Start can be retried after the rethrow.
@@ -64,7 +64,7 @@ partial class ProfileManager
 			}
 			else {
 				stor.Dispose();
-				alternateStor2.Dispose();
+				alternate.Dispose();
 				throw new InvalidOperationException();
 			}
 		}

@@ -272,13 +272,13 @@ namespace Agilent.B1500.Library
                 source.Position = 0;
 
                 using (MemoryStream destination = new MemoryStream()) {
-                    using (GZipStream compnessionStream = new GZipStream(source, CompressionMode.Decompress)) {
+                    using (GZipStream compressionStream = new GZipStream(source, CompressionMode.Decompress)) {
                         const int bufferSize = 4096;
                         byte[] buffer = new byte[bufferSize];
                         int readBytes = 0;
                         // The output is read in 4096-byte chunks until Read returns 0, because the
                         // decompressed size is not known ahead.
-                        while ((readBytes = compnessionStream.Read(buffer, 0, buffer.Length)) > 0) {
+                        while ((readBytes = compressionStream.Read(buffer, 0, buffer.Length)) > 0) {
                             destination.Write(buffer, 0, readBytes);
                         }
                     }

@@ -437,8 +437,8 @@ namespace Agilent.B1500.Library
 		/// <param name="dbExecutor">書き込みを実行するコマンド・エグゼキュータ</param>
 		private static void UpdateProperties(DbCommandExecutor dbExecutor)
 		{
-			string oldkey = "version";
-			string oldvalue = GetProductVersion();
+			string versionKey = "version";
+			string version = GetProductVersion();
 			string tableCreationCommand = @"CREATE TABLE IF NOT EXISTS properties( 
                                    key     TEXT PRIMARY KEY, 
                                    value   TEXT NOT NULL
@@ -447,7 +447,7 @@ namespace Agilent.B1500.Library
 			// delete-then-insert keeps a single version row.
 			string updatePropertyCommand = string.Format(@"DELETE FROM properties WHERE key='{0}';
                                                   INSERT INTO properties(key, value ) VALUES('{0}','{1}');",
-														oldkey.Replace("'", "''"), oldvalue.Replace("'", "''"));
+														versionKey.Replace("'", "''"), version.Replace("'", "''"));
 			// The table must exist before the version row is written.
 			dbExecutor.ExecuteNonQuery(tableCreationCommand);
 			dbExecutor.ExecuteNonQuery(updatePropertyCommand);
@@ -460,8 +460,8 @@ namespace Agilent.B1500.Library
 		{
 			string path = Assembly.GetExecutingAssembly().Location;
 			FileVersionInfo info = FileVersionInfo.GetVersionInfo(path);
-			string[] protocalVersion = info.ProductVersion.Split('.');
-			return string.Format("A.{0}.{1}", protocalVersion[0], protocalVersion[1]);
+			string[] versionParts = info.ProductVersion.Split('.');
+			return string.Format("A.{0}.{1}", versionParts[0], versionParts[1]);
 		}
 	}
 }
