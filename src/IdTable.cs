@@ -451,45 +451,45 @@ namespace Agilent.B1500.Library
             int entries = itpage.Entries;
             if (entries > 0)
             {
-                // computedCount is the size of the lower half and nextCount the upper half around
+                // lowerCount is the size of the lower half and upperCount the upper half around
                 // the probe. Example: 7 entries probe slot 3 with 3 on each side.
-                int computedCount = entries / 2;
-                int nextCount = entries - computedCount - 1;
-                int computedIndex = computedCount;
+                int lowerCount = entries / 2;
+                int upperCount = entries - lowerCount - 1;
+                int probeIndex = lowerCount;
                 while (index < 0)
                 {
-                    IdTablePage.IdTableEntry entry = itpage.Map(computedIndex);
+                    IdTablePage.IdTableEntry entry = itpage.Map(probeIndex);
                     int result = sourceId.CompareTo(entry.SourceId);
                     if (result < 0)
                     {
-                        if (computedCount <= 0)
+                        if (lowerCount <= 0)
                         {
-                            index = computedIndex;
+                            index = probeIndex;
                             continue;
                         }
-                        entries = computedCount;
-                        computedCount = entries / 2;
-                        nextCount = entries - computedCount - 1;
-                        computedIndex -= nextCount + 1;
+                        entries = lowerCount;
+                        lowerCount = entries / 2;
+                        upperCount = entries - lowerCount - 1;
+                        probeIndex -= upperCount + 1;
                     }
                     else if (result > 0)
                     {
-                        if (nextCount > 0)
+                        if (upperCount > 0)
                         {
-                            entries = nextCount;
-                            computedCount = entries / 2;
-                            nextCount = entries - computedCount - 1;
-                            computedIndex += computedCount + 1;
+                            entries = upperCount;
+                            lowerCount = entries / 2;
+                            upperCount = entries - lowerCount - 1;
+                            probeIndex += lowerCount + 1;
                         }
                         else
                         {
-                            computedIndex++;
-                            index = computedIndex;
+                            probeIndex++;
+                            index = probeIndex;
                         }
                     }
                     else
                     {
-                        index = computedIndex;
+                        index = probeIndex;
                     }
                 }
             }
@@ -534,40 +534,40 @@ namespace Agilent.B1500.Library
             long pageCount = po.GetDataIndexCount();
             if (pageCount > 0)
             {
-                long computedCount = pageCount / 2;
-                long nextCount = pageCount - computedCount - 1;
-                long computedIndex = computedCount;
+                long lowerCount = pageCount / 2;
+                long upperCount = pageCount - lowerCount - 1;
+                long probeIndex = lowerCount;
                 while (itpage == null)
                 {
-                    IdTablePage wkpage = this.readIdTableByIndex(computedIndex);
+                    IdTablePage wkpage = this.readIdTableByIndex(probeIndex);
                     int entries = wkpage.Entries;
                     if (entries > 0)
                     {
                         // Only a page with pages before it may send the search lower; only one
                         // with pages after it may send it higher.
-                        if (computedCount > 0)
+                        if (lowerCount > 0)
                         {
                             IdTablePage.IdTableEntry entry = wkpage.Map(0);
                             int result = sourceId.CompareTo(entry.SourceId);
                             if (result < 0)
                             {
-                                pageCount = computedCount;
-                                computedCount = pageCount / 2;
-                                nextCount = pageCount - computedCount - 1;
-                                computedIndex -= nextCount + 1;
+                                pageCount = lowerCount;
+                                lowerCount = pageCount / 2;
+                                upperCount = pageCount - lowerCount - 1;
+                                probeIndex -= upperCount + 1;
                                 continue;
                             }
                         }
-                        if (nextCount > 0)
+                        if (upperCount > 0)
                         {
                             IdTablePage.IdTableEntry entry = wkpage.Map(entries - 1);
                             int result = sourceId.CompareTo(entry.SourceId);
                             if (result > 0)
                             {
-                                pageCount = nextCount;
-                                computedCount = pageCount / 2;
-                                nextCount = pageCount - computedCount - 1;
-                                computedIndex += computedCount + 1;
+                                pageCount = upperCount;
+                                lowerCount = pageCount / 2;
+                                upperCount = pageCount - lowerCount - 1;
+                                probeIndex += lowerCount + 1;
                                 continue;
                             }
                         }
@@ -578,11 +578,11 @@ namespace Agilent.B1500.Library
                         // An empty probe page has no keys, so the search looks back for the
                         // nearest page with entries and narrows to that side if the id sorts at or
                         // before its last entry.
-                        if (computedCount > 0)
+                        if (lowerCount > 0)
                         {
                             IdTablePage pltmp = wkpage;
                             int i = 0;
-                            while (i < computedCount && entries <= 0)
+                            while (i < lowerCount && entries <= 0)
                             {
                                 pltmp = this.readIdTable(pltmp.PreviousPageNumber);
                                 entries = pltmp.Entries;
@@ -594,22 +594,22 @@ namespace Agilent.B1500.Library
                                 int result = sourceId.CompareTo(entry.SourceId);
                                 if (result <= 0)
                                 {
-                                    pageCount = computedCount - i + 1;
-                                    computedCount = pageCount / 2;
-                                    nextCount = pageCount - computedCount - 1;
-                                    computedIndex -= nextCount + i;
+                                    pageCount = lowerCount - i + 1;
+                                    lowerCount = pageCount / 2;
+                                    upperCount = pageCount - lowerCount - 1;
+                                    probeIndex -= upperCount + i;
                                     continue;
                                 }
                             }
                         }
                         // Otherwise looks ahead for the nearest non-empty page and narrows right
                         // if the id sorts at or after its first entry.
-                        if (nextCount > 0)
+                        if (upperCount > 0)
                         {
                             IdTablePage pltmp = wkpage;
                             int i = 0;
                             entries = 0;
-                            while (i < nextCount && entries <= 0)
+                            while (i < upperCount && entries <= 0)
                             {
                                 pltmp = this.readIdTable(pltmp.NextPageNumber);
                                 entries = pltmp.Entries;
@@ -621,10 +621,10 @@ namespace Agilent.B1500.Library
                                 int result = sourceId.CompareTo(entry.SourceId);
                                 if (result >= 0)
                                 {
-                                    pageCount = nextCount - i + 1;
-                                    computedCount = pageCount / 2;
-                                    nextCount = pageCount - computedCount - 1;
-                                    computedIndex += computedCount + i;
+                                    pageCount = upperCount - i + 1;
+                                    lowerCount = pageCount / 2;
+                                    upperCount = pageCount - lowerCount - 1;
+                                    probeIndex += lowerCount + i;
                                     continue;
                                 }
                             }

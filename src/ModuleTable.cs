@@ -255,43 +255,43 @@ namespace Agilent.B1500.Library
             int entries = mtpage.Entries;
             if (entries > 0)
             {
-                int computedCount = entries / 2;
-                int nextCount = entries - computedCount - 1;
-                int computedIndex = computedCount;
+                int lowerCount = entries / 2;
+                int upperCount = entries - lowerCount - 1;
+                int probeIndex = lowerCount;
                 while (index < 0)
                 {
-                    ModuleTablePage.ModuleTableEntry entry = mtpage.Map(computedIndex);
+                    ModuleTablePage.ModuleTableEntry entry = mtpage.Map(probeIndex);
                     int result = moduleId.CompareTo(entry.ModuleId);
                     if (result < 0)
                     {
-                        if (computedCount <= 0)
+                        if (lowerCount <= 0)
                         {
-                            index = computedIndex;
+                            index = probeIndex;
                             continue;
                         }
-                        entries = computedCount;
-                        computedCount = entries / 2;
-                        nextCount = entries - computedCount - 1;
-                        computedIndex -= nextCount + 1;
+                        entries = lowerCount;
+                        lowerCount = entries / 2;
+                        upperCount = entries - lowerCount - 1;
+                        probeIndex -= upperCount + 1;
                     }
                     else if (result > 0)
                     {
-                        if (nextCount > 0)
+                        if (upperCount > 0)
                         {
-                            entries = nextCount;
-                            computedCount = entries / 2;
-                            nextCount = entries - computedCount - 1;
-                            computedIndex += computedCount + 1;
+                            entries = upperCount;
+                            lowerCount = entries / 2;
+                            upperCount = entries - lowerCount - 1;
+                            probeIndex += lowerCount + 1;
                         }
                         else
                         {
-                            computedIndex++;
-                            index = computedIndex;
+                            probeIndex++;
+                            index = probeIndex;
                         }
                     }
                     else
                     {
-                        index = computedIndex;
+                        index = probeIndex;
                     }
                 }
             }
@@ -313,38 +313,38 @@ namespace Agilent.B1500.Library
             long pageCount = po.GetDataIndexCount();
             if (pageCount > 0)
             {
-                long computedCount = pageCount / 2;
-                long nextCount = pageCount - computedCount - 1;
-                long computedIndex = computedCount;
+                long lowerCount = pageCount / 2;
+                long upperCount = pageCount - lowerCount - 1;
+                long probeIndex = lowerCount;
                 while (mtpage == null)
                 {
-                    ModuleTablePage wkpage = this.readModuleTableByIndex(computedIndex);
+                    ModuleTablePage wkpage = this.readModuleTableByIndex(probeIndex);
                     int entries = wkpage.Entries;
                     if (entries > 0)
                     {
-                        if (computedCount > 0)
+                        if (lowerCount > 0)
                         {
                             ModuleTablePage.ModuleTableEntry entry = wkpage.Map(0);
                             int result = moduleId.CompareTo(entry.ModuleId);
                             if (result < 0)
                             {
-                                pageCount = computedCount;
-                                computedCount = pageCount / 2;
-                                nextCount = pageCount - computedCount - 1;
-                                computedIndex -= nextCount + 1;
+                                pageCount = lowerCount;
+                                lowerCount = pageCount / 2;
+                                upperCount = pageCount - lowerCount - 1;
+                                probeIndex -= upperCount + 1;
                                 continue;
                             }
                         }
-                        if (nextCount > 0)
+                        if (upperCount > 0)
                         {
                             ModuleTablePage.ModuleTableEntry entry = wkpage.Map(entries - 1);
                             int result = moduleId.CompareTo(entry.ModuleId);
                             if (result > 0)
                             {
-                                pageCount = nextCount;
-                                computedCount = pageCount / 2;
-                                nextCount = pageCount - computedCount - 1;
-                                computedIndex += computedCount + 1;
+                                pageCount = upperCount;
+                                lowerCount = pageCount / 2;
+                                upperCount = pageCount - lowerCount - 1;
+                                probeIndex += lowerCount + 1;
                                 continue;
                             }
                         }
@@ -354,11 +354,11 @@ namespace Agilent.B1500.Library
                     {
                         // An empty probe page has no keys, so the nearest non-empty page before it
                         // decides whether to narrow left.
-                        if (computedCount > 0)
+                        if (lowerCount > 0)
                         {
                             ModuleTablePage pltmp = wkpage;
                             int i = 0;
-                            while (i < computedCount && entries <= 0)
+                            while (i < lowerCount && entries <= 0)
                             {
                                 pltmp = this.readModuleTable(pltmp.PreviousPageNumber);
                                 entries = pltmp.Entries;
@@ -370,22 +370,22 @@ namespace Agilent.B1500.Library
                                 int result = moduleId.CompareTo(entry.ModuleId);
                                 if (result <= 0)
                                 {
-                                    pageCount = computedCount - i + 1;
-                                    computedCount = pageCount / 2;
-                                    nextCount = pageCount - computedCount - 1;
-                                    computedIndex -= nextCount + i;
+                                    pageCount = lowerCount - i + 1;
+                                    lowerCount = pageCount / 2;
+                                    upperCount = pageCount - lowerCount - 1;
+                                    probeIndex -= upperCount + i;
                                     continue;
                                 }
                             }
                         }
                         // Otherwise the nearest non-empty page after it decides whether to narrow
                         // right.
-                        if (nextCount > 0)
+                        if (upperCount > 0)
                         {
                             ModuleTablePage pltmp = wkpage;
                             int i = 0;
                             entries = 0;
-                            while (i < nextCount && entries <= 0)
+                            while (i < upperCount && entries <= 0)
                             {
                                 pltmp = this.readModuleTable(pltmp.NextPageNumber);
                                 entries = pltmp.Entries;
@@ -397,10 +397,10 @@ namespace Agilent.B1500.Library
                                 int result = moduleId.CompareTo(entry.ModuleId);
                                 if (result >= 0)
                                 {
-                                    pageCount = nextCount - i + 1;
-                                    computedCount = pageCount / 2;
-                                    nextCount = pageCount - computedCount - 1;
-                                    computedIndex += computedCount + i;
+                                    pageCount = upperCount - i + 1;
+                                    lowerCount = pageCount / 2;
+                                    upperCount = pageCount - lowerCount - 1;
+                                    probeIndex += lowerCount + i;
                                     continue;
                                 }
                             }
