@@ -48,7 +48,7 @@ namespace Agilent.B1500.Library {
 			long val = 0L;
 
 			if (0 <= offset && offset < this.PageTableSize) {
-				val = this.GetLongValue(((int) DataIndexPageLayout.PageTableOffset) + (offset * 8));
+				val = this.GetLongValue(DataIndexPageLayout.PageTableOffset + (offset * 8));
 			} else {
 				throw new System.ArgumentOutOfRangeException();
 			}
@@ -57,7 +57,7 @@ namespace Agilent.B1500.Library {
 
 		public void SetPageTable(int offset, long val) {
 			if (0 <= offset && offset < this.PageTableSize) {
-				this.SetValue(((int) DataIndexPageLayout.PageTableOffset) + (offset * 8), val);
+				this.SetValue(DataIndexPageLayout.PageTableOffset + (offset * 8), val);
 			} else {
 				throw new System.ArgumentOutOfRangeException();
 			}

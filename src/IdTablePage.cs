@@ -179,7 +179,7 @@ namespace Agilent.B1500.Library
                 get
                 {
                     return Marshal.OffsetOf(typeof(IdTablePageLayout), "Entries").ToInt32()
-                        - (int)PageLayout.ContentsSize;
+                        - PageLayout.ContentsSize;
                 }
             }
 
@@ -188,7 +188,7 @@ namespace Agilent.B1500.Library
                 get
                 {
                     return Marshal.OffsetOf(typeof(IdTablePageLayout), "IdTable").ToInt32()
-                        - (int)PageLayout.ContentsSize;
+                        - PageLayout.ContentsSize;
                 }
             }
 

@@ -18,7 +18,7 @@ namespace Agilent.B1500.Library
 
         #region Constructors
         public ModuleInfo()
-            : this(Guid.Empty, Guid.Empty, (ModuleProperties)0, null, null)
+            : this(Guid.Empty, Guid.Empty, ModuleProperties.None, null, null)
         {
         }
 

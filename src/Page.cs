@@ -21,7 +21,7 @@ namespace Agilent.B1500.Library {
 			public long PreviousPageNumber;		// previous page number
 			public int PageSize;			// page size(normally 64k)
 
-			[System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.ByValArray, SizeConst = 65508)]
+			[System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.ByValArray, SizeConst = ContentsSize)]
 			public byte[] Contents;
 		
 			/// <summary>
@@ -207,7 +207,7 @@ namespace Agilent.B1500.Library {
 			byte mask = 0;
 
 			if (0 <= offset && offset < this.PageBitMaskCount) {
-				mask = this.data[((int) AllocationMapPageLayout.PageBitMaskOffset) + offset];
+				mask = this.data[AllocationMapPageLayout.PageBitMaskOffset + offset];
 			} else {
 				throw new System.ArgumentOutOfRangeException();
 			}
@@ -216,7 +216,7 @@ namespace Agilent.B1500.Library {
 
 		public void SetPageBitMask(int offset, byte val) {
 			if (0 <= offset && offset < this.PageBitMaskCount) {
-				this.data[((int) AllocationMapPageLayout.PageBitMaskOffset) + offset] = val;
+				this.data[AllocationMapPageLayout.PageBitMaskOffset + offset] = val;
 			} else {
 				throw new System.ArgumentOutOfRangeException();
 			}
@@ -232,7 +232,7 @@ namespace Agilent.B1500.Library {
 				if ((count % 8) == 0) {
 					int index = this.TotalPages / 8;
 					for (int i = 0; i < (count / 8); i++) {
-						this.SetPageBitMask(index + i, (byte) 0xFF);
+						this.SetPageBitMask(index + i, 0xFF);
 					}
 					this.TotalPages += count;
 					this.FreePages += count;

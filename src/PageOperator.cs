@@ -1215,12 +1215,9 @@ namespace Agilent.B1500.Library
             set { SetValue(ModuleTablePageLayout.EntriesOffset, value); }
         }
 
-        /// <summary>
-        /// This capacity must stay equal to ModuleTablePageLayout.ModuleTableSize.
-        /// </summary>
         public int ModuleTableSize
         {
-            get { return 215; }
+            get { return ModuleTablePageLayout.ModuleTableSize; }
         }
 
         public ModuleTableEntry Map(int index)

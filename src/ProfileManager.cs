@@ -118,7 +118,7 @@ partial class ProfileManager
             else {
                 // If several machine profiles exist, only the first id returned by the store is
                 // used.
-                id = (Guid) ids[0];
+                id = ids[0];
             }
 			machineProfile = loadMachineProfile(id);
 		}
@@ -137,7 +137,7 @@ partial class ProfileManager
                 }
             }
             else {
-                id = (Guid) ids[0];
+                id = ids[0];
             }
             commonProfile = loadCommonProfile(id);
 		}
@@ -153,7 +153,7 @@ partial class ProfileManager
                 }
             }
             else {
-                id = (Guid)ids[0];
+                id = ids[0];
             }
             // This differs from startCommonProfile only in opening the profile read-write with
             // ignoreRemoval false.
