@@ -182,7 +182,7 @@ namespace Agilent.B1500.Library {
 				// Insert at the complement of BinarySearch keeps the list sorted and skips
 				// duplicates.
 				int pos = arraylist.BinarySearch(moduleId);
-				if ((pos < 0) == true) {
+				if (pos < 0) {
 					arraylist.Insert(~pos, moduleId);
 				}
 			}

@@ -130,7 +130,7 @@ namespace Agilent.B1500.Library {
 			if (temp == null) {
 				return false;
 			}
-			return ((temp.ModuleInfo.Properties & ModuleProperties.Composite) == 0) ? false : true;
+			return (temp.ModuleInfo.Properties & ModuleProperties.Composite) != 0;
 		}
 
 		[XmlIgnore]
@@ -144,7 +144,7 @@ namespace Agilent.B1500.Library {
 			if (temp == null) {
 				return false;
 			}
-			return ((temp.ModuleInfo.Properties & ModuleProperties.Delete) == 0) ? false : true;
+			return (temp.ModuleInfo.Properties & ModuleProperties.Delete) != 0;
 		}
 
 		[XmlIgnore]
@@ -448,7 +448,7 @@ namespace Agilent.B1500.Library {
 								dependencies.Add (binding.ModuleId);
 							}
 						}
-						saveInternal (IsModified ? true : renewed, dependencies);
+						saveInternal (IsModified || renewed, dependencies);
 					} else {
 						saveInternal (IsModified, null);
 					}

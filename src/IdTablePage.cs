@@ -25,7 +25,6 @@ namespace Agilent.B1500.Library
         /// </summary>
         public IdTablePage(byte[] data) : base(data)
         {
-            return;
         }
 
         public int Entries
@@ -194,7 +193,6 @@ namespace Agilent.B1500.Library
 
             protected IdTablePageLayout()
             {
-                return;
             }
         }
 
@@ -209,12 +207,10 @@ namespace Agilent.B1500.Library
 
             public IdTableEntry() : this(new byte[IdTableEntry.Size])
             {
-                return;
             }
 
             public IdTableEntry(byte[] data) : this(data, 0)
             {
-                return;
             }
 
             public IdTableEntry(byte[] data, int offset)
@@ -226,7 +222,6 @@ namespace Agilent.B1500.Library
                     {
                         this.data = data;
                         this.offset = offset;
-                        return;
                     }
                     else
                     {
@@ -347,7 +342,6 @@ namespace Agilent.B1500.Library
 
             protected IdTableEntryLayout()
             {
-                return;
             }
         }
     }
