@@ -70,10 +70,10 @@ namespace Agilent.B1500.Library {
 		private bool isValidAttribute () {
 			bool valid = false;
 
-			ModuleCategory category1 = this.getCodeModuleCategory ();
-			ModuleCategory category2 = this.getDataModuleCategory ();
-			ProfileCategory category3 = this.getDefaultDataProfileCategory ();
-			if (category1 != null && category2 != null && category3 != null) {
+			ModuleCategory codeCategory = this.getCodeModuleCategory ();
+			ModuleCategory dataCategory = this.getDataModuleCategory ();
+			ProfileCategory profileCategory = this.getDefaultDataProfileCategory ();
+			if (codeCategory != null && dataCategory != null && profileCategory != null) {
 				valid = true;
 			}
 

@@ -188,8 +188,8 @@ namespace Agilent.B1500.Library
                     int entries = itpage.Entries;
                     if (index < entries)
                     {
-                        IdTablePage.IdTableEntry entry1 = itpage.Map(index);
-                        if (sourceId == entry1.SourceId)
+                        IdTablePage.IdTableEntry entry = itpage.Map(index);
+                        if (sourceId == entry.SourceId)
                         {
                             throw new ArgumentException();
                         }
