@@ -365,7 +365,7 @@ namespace Agilent.B1500.Library {
 
 		private static ModuleInfo ReadModuleInfo (DbDataReader reader) {
 			// Columns 0 and 1 are parsed as Guids, column 2 as property flags and column 4 as the
-			// file path. Column 3 is not read; null is passed in its place.
+			// MD5 digest. Column 3, the stored path, is not read; null is passed in its place.
 			return new ModuleInfo (new Guid (reader.GetString (0)), new Guid (reader.GetString (1)), (ModuleProperties) reader.GetInt32 (2), null, reader.GetString (4));
 		}
 
