@@ -33,7 +33,7 @@ namespace Agilent.B1500.Library {
 
         public PermissionControl(string basePath, Mode mode, Access access, Share share)  {
             Throw.ForNullOrEmpty(basePath);
-            stream = createPageStream(basePath, mode, access, share);
+            stream = createPermissionStream(basePath, mode, access, share);
             disposed = false;
         }
 
@@ -57,7 +57,7 @@ namespace Agilent.B1500.Library {
         /// Create with Read access is rejected because FileMode.Create needs write access. Without
         /// a mode, defaults are Open, Read and share Read.
         /// </summary>
-        private FileStream createPageStream(string basePath, Mode mode, Access access, Share share) {
+        private FileStream createPermissionStream(string basePath, Mode mode, Access access, Share share) {
             string path = Path.Combine(basePath, permission);
             FileMode fileMode = FileMode.Open;
             FileAccess fileAccess = FileAccess.Read;
